@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace MischaDecrypter {
+    public partial class App : Application { }
+}
