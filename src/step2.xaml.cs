@@ -89,7 +89,7 @@ namespace MischaDecrypter
                                 for (int i = 0; i < fileSize; i += 1024)
                                 {
                                     byte[] data = new byte[1024];
-                                    decrypt.Read(data, 0, 1024);
+                                    decrypt.Read(data, 0, Math.Min(1024, fileSize - i));
                                     // Only the original size is written, so the last block is cut
                                     // short: 2500 bytes gives 1024, 1024 and 452.
                                     bw.Write(data, 0, Math.Min(1024, fileSize - i));
