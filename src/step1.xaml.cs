@@ -16,6 +16,7 @@ namespace MischaDecrypter
     {
         private MainWindow _parent;
         private bool       _locked;
+        private int        _search;
 
         /// <summary>
         /// The parent window is kept so this step can hand over to Step2.
@@ -50,23 +51,24 @@ namespace MischaDecrypter
             DropButton.IsEnabled = false;
             DropLink.IsEnabled = false;
             _locked = true;
+            int search = ++_search;
             // An empty extension becomes "*.*", which switches FindFiles to checking each file's
             // trailer instead of its name.
             string extension = "*." + (string.IsNullOrEmpty(SearchExtension.Text) ? "*" : SearchExtension.Text);
-            // The drive scan runs on a pool thread; clearing _locked through Abort makes it stop
-            // after the current directory.
+            // The drive scan runs on a pool thread; clearing _locked through Abort, or a newer
+            // search, makes it stop after the current directory.
             ThreadPool.QueueUserWorkItem(info =>
             {
                 List<string> files = new List<string>();
                 DriveInfo[]  roots = DriveInfo.GetDrives();
                 foreach (DriveInfo drive in roots.Where(x => x.IsReady))
                 {
-                    files.AddRange(FindFiles(drive.RootDirectory.ToString(), extension));
-                    if (!_locked)
+                    files.AddRange(FindFiles(drive.RootDirectory.ToString(), extension, search));
+                    if (!_locked || search != _search)
                         break;
                 }
                 // A search aborted with Abort never advances to Step2.
-                if (_locked)
+                if (_locked && search == _search)
                     this.Dispatcher.Invoke(() => _parent.ShowStep(new Step2(_parent, files.ToArray())));
             });
         }
@@ -75,15 +77,15 @@ namespace MischaDecrypter
         /// Recurses into subdirectories first; directories that cannot be listed or read are
         /// skipped silently.
         /// </summary>
-        private List<string> FindFiles(string path, string extension)
+        private List<string> FindFiles(string path, string extension, int search)
         {
             List<string> result = new List<string>();
             try
             {
                 foreach (string dir in Directory.GetDirectories(path))
                 {
-                    result.AddRange(FindFiles(dir, extension));
-                    if (!_locked)
+                    result.AddRange(FindFiles(dir, extension, search));
+                    if (!_locked || search != _search)
                         break;
                 }
             }

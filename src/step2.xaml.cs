@@ -56,9 +56,9 @@ namespace MischaDecrypter
                 foreach (string file in _files)
                 {
                     if (Directory.Exists(file))
-                        break;
+                        continue;
                     if (!File.Exists(file))
-                        break;
+                        continue;
                     try
                     {
                         using (BinaryReader br = new BinaryReader(File.Open(file, FileMode.Open, FileAccess.Read)))
@@ -66,7 +66,7 @@ namespace MischaDecrypter
                             br.BaseStream.Seek(-1, SeekOrigin.End);
                             byte size = br.ReadByte();
                             if (br.BaseStream.Length < size + 1)
-                                continue;
+                                throw new EndOfStreamException();
                             // The trailer ends with a length byte; before it lie the original size
                             // (Int32) and the 16-byte IV. With a final byte of 10, reading starts
                             // 31 bytes from the end.
@@ -107,7 +107,7 @@ namespace MischaDecrypter
                     {
                         result.Add(new ResultItem()
                         {
-                            Filename = Path.GetFileName(file).Replace(Path.GetExtension(file), ""),
+                            Filename = Path.GetFileNameWithoutExtension(file),
                             Result = "Error: " + ex.Message
                         });
                     }
