@@ -19,7 +19,7 @@ namespace MischaDecrypter
         /// </summary>
         public void ShowStep(object content)
         {
-            this.Content.Content = content;
+            this.StepContent.Content = content;
         }
     }
 }
