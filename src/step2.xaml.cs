@@ -46,7 +46,7 @@ namespace MischaDecrypter
             // 256-bit key.
             byte[] hash   = new SHA256Managed().ComputeHash(Encoding.ASCII.GetBytes(DecryptPassword1.Text));
             // True means the encrypted copy is deleted after a successful decrypt.
-            bool   backup = !DecryptBackup.IsChecked.Value;
+            bool   deleteEncrypted = !DecryptBackup.IsChecked.Value;
             DecryptProgress.Maximum = _files.Count();
             DecryptProgress.Value = 0;
             // Decryption runs on a pool thread; UI updates go through the Dispatcher.
@@ -77,14 +77,14 @@ namespace MischaDecrypter
                             // Decryption starts again from offset 0, with the trailer left unread
                             // past the original size.
                             br.BaseStream.Seek(0, SeekOrigin.Begin);
-                            using (RijndaelManaged m = new RijndaelManaged()
+                            using (RijndaelManaged rijndael = new RijndaelManaged()
                             {
                                 Key = hash,
                                 IV = vector,
                                 Mode = CipherMode.CBC,
                                 Padding = PaddingMode.Zeros,
                             })
-                            using (CryptoStream decrypt = new CryptoStream(br.BaseStream, m.CreateDecryptor(hash, vector), CryptoStreamMode.Read))
+                            using (CryptoStream decrypt = new CryptoStream(br.BaseStream, rijndael.CreateDecryptor(hash, vector), CryptoStreamMode.Read))
                             using (BinaryWriter bw = new BinaryWriter(File.Open(file.Replace(Path.GetExtension(file), ""), FileMode.Create, FileAccess.ReadWrite)))
                                 for (int i = 0; i < fileSize; i += 1024)
                                 {
@@ -95,7 +95,7 @@ namespace MischaDecrypter
                                     bw.Write(data, 0, Math.Min(1024, fileSize - i));
                                 }
                         }
-                        if (backup)
+                        if (deleteEncrypted)
                             File.Delete(file);
                         result.Add(new ResultItem()
                         {
