@@ -101,7 +101,7 @@ namespace MischaDecrypter
                     {
                         try
                         {
-                            using (BinaryReader br = new BinaryReader(System.IO.File.Open(file, FileMode.Open, FileAccess.Read)))
+                            using (BinaryReader br = new BinaryReader(File.Open(file, FileMode.Open, FileAccess.Read)))
                             {
                                 // The last byte gives the trailer length; files shorter than that
                                 // byte plus one are skipped.
